@@ -234,19 +234,16 @@ public static class ThemeApplier
                 pg.ForeColor = p.Ink;
                 pg.ViewBackColor = p.Input;
                 pg.ViewForeColor = p.Ink;
-                pg.ViewBorderColor = p.Line;
                 pg.LineColor = p.Line;
                 pg.HelpBackColor = p.Panel;
                 pg.HelpForeColor = p.Ink;
-                pg.HelpBorderColor = p.Line;
                 pg.CategoryForeColor = p.Muted;
-                pg.CategorySplitterColor = p.Line;
                 pg.CommandsBackColor = p.Panel;
                 pg.CommandsForeColor = p.Ink;
-                pg.CommandsBorderColor = p.Line;
-                pg.SelectedItemWithFocusBackColor = p.SelBg;
-                pg.SelectedItemWithFocusForeColor = p.Ink;
-                pg.DisabledItemForeColor = p.Muted;
+                // .NET Framework 4.7.1 added these; a runtime without them
+                // (Mono) fails on entering the method that names them.
+                try { GridFrame(pg, p); }
+                catch (MissingMethodException) { }
                 break;
             case TextBoxBase tb:
                 tb.BackColor = p.Input;
@@ -385,6 +382,17 @@ public static class ThemeApplier
             sub.DropDown.Renderer = new ThemeColorTable(p).Renderer();
             foreach (ToolStripItem child in sub.DropDownItems) Item(child, p, p.Ink);
         }
+    }
+
+    private static void GridFrame(PropertyGrid pg, ThemePalette p)
+    {
+        pg.ViewBorderColor = p.Line;
+        pg.HelpBorderColor = p.Line;
+        pg.CategorySplitterColor = p.Line;
+        pg.CommandsBorderColor = p.Line;
+        pg.SelectedItemWithFocusBackColor = p.SelBg;
+        pg.SelectedItemWithFocusForeColor = p.Ink;
+        pg.DisabledItemForeColor = p.Muted;
     }
 
     private static void Grid(DataGridView g, ThemePalette p)
@@ -602,7 +610,7 @@ public static class ThemeApplier
                     }
                     if (form.Visible)
                     {
-                        SetWindowPos(form.Handle, nint.Zero, 0, 0, 0, 0,
+                        SetWindowPos(form.Handle, IntPtr.Zero, 0, 0, 0, 0,
                             SwpFrameChanged | SwpNoMove | SwpNoSize | SwpNoZOrder | SwpNoActivate);
                     }
                 }
