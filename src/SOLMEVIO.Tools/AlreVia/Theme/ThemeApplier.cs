@@ -62,6 +62,10 @@ public static class ThemeApplier
         "ShowFocusCues", BindingFlags.Instance | BindingFlags.NonPublic);
     private static readonly PropertyInfo? KeyboardCuesProp = typeof(Control).GetProperty(
         "ShowKeyboardCues", BindingFlags.Instance | BindingFlags.NonPublic);
+    // Mono's ShouldSerializeForeColor compares the value with the default,
+    // so an inherited colour reads as set; its own field tells.
+    private static readonly FieldInfo? MonoForeColorField = typeof(Control).GetField(
+        "foreground_color", BindingFlags.Instance | BindingFlags.NonPublic);
 
     /// <summary>Applies the active theme to <paramref name="root"/> and all
     /// its descendants. Safe to call more than once (e.g. after adding rows).</summary>
@@ -347,6 +351,7 @@ public static class ThemeApplier
     // Whether ForeColor is set on the control itself rather than ambient.
     private static bool ShouldSerializeForeColor(Control c)
     {
+        if (MonoForeColorField?.GetValue(c) is Color own) return !own.IsEmpty;
         var p = TypeDescriptor.GetProperties(c)[nameof(Control.ForeColor)];
         return p?.ShouldSerializeValue(c) ?? false;
     }
