@@ -62,6 +62,7 @@ public static class ThemeApplier
         "ShowFocusCues", BindingFlags.Instance | BindingFlags.NonPublic);
     private static readonly PropertyInfo? KeyboardCuesProp = typeof(Control).GetProperty(
         "ShowKeyboardCues", BindingFlags.Instance | BindingFlags.NonPublic);
+
     // Mono's ShouldSerializeForeColor compares the value with the default,
     // so an inherited colour reads as set; its own field tells.
     private static readonly FieldInfo? MonoForeColorField = typeof(Control).GetField(
