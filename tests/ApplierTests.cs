@@ -102,6 +102,8 @@ public class ApplierTests
         ThemeApplier.Apply(form, Dark);
         Assert.Equal(TextRole.Warn, ThemeApplier.RoleOf(label));
         Assert.Equal(Dark.Warn, label.ForeColor);
+        ThemeApplier.Apply(form, Light);
+        Assert.Equal(Light.Warn, label.ForeColor);
     }
 
     [Fact]

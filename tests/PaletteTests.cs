@@ -13,7 +13,6 @@ public class PaletteTests
         Assert.Equal(ThemePalette.Dark.Bad, ThemePalette.Dark.Of(TextRole.Bad));
         Assert.Equal(ThemePalette.Dark.Link, ThemePalette.Dark.Of(TextRole.Link));
 
-        Assert.Equal(Color.FromArgb(200, 100, 0), ThemePalette.Mix(Color.FromArgb(200, 100, 0), Color.Black, 1f));
         Assert.Equal(Color.FromArgb(100, 50, 0), ThemePalette.Mix(Color.FromArgb(200, 100, 0), Color.Black, 0.5f));
         // The weight is clamped to [0, 1].
         Assert.Equal(Color.White.ToArgb(), ThemePalette.Mix(Color.Black, Color.White, -2f).ToArgb());

@@ -27,8 +27,7 @@ public static class UiSettingsStore
     /// <summary>Writes <paramref name="choice"/>, creating the file's folder when it is missing.</summary>
     public static void Save(string path, ThemeChoice choice)
     {
-        var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-        if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         File.WriteAllText(path, choice.ToString());
     }
 }
