@@ -135,7 +135,7 @@ public static class ThemeManager
             if (_following) return;
             _following = true;
         }
-        Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, e) =>
+        SystemEvents.UserPreferenceChanged += (_, e) =>
         {
             if (e.Category is UserPreferenceCategory.General
                 or UserPreferenceCategory.Color
